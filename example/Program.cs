@@ -19,8 +19,7 @@ namespace GoToResX.Example
             }
 
             var text = File.ReadAllText(args[0]);
-            var lines = File.ReadAllLines(args[0]);
-            var caretLine = args.Length > 1 ? lines[int.Parse(args[1]) - 1] : null;
+            var caretLine = args.Length > 1 ? text.Split('\n')[int.Parse(args[1]) - 1].TrimEnd('\r') : null;
             int? caretColumn = args.Length > 2 ? int.Parse(args[2]) : (int?)null;
 
             var location = ResxLocator.Locate(args[0], text, caretLine, caretColumn);

@@ -51,7 +51,6 @@ namespace GoToResX.Core.Tests
             p.Write("Program.cs", Program);
             var index = p.Write("Resources/Pages/Index.resx");
             var other = p.Write("Resources/Pages/Other.resx");
-            p.Write("Resources/Shared.resx");
 
             var named = p.Locate("Pages/Index.razor",
                                  "@inject IStringLocalizer<Shared> S\n@inject IStringLocalizer<Index> L\n", "");
