@@ -140,8 +140,8 @@ namespace GoToResX.Core
 
             // A resource class usage under the caret wins over every localizer, even when the file
             // also declares localizers.
-            if (usage?.Classes is { } onCarets)
-                return ForResourceClass(onCarets);
+            if (usage?.Classes is { } underCaret)
+                return ForResourceClass(underCaret);
 
             // Without a usage under the caret, a localizer whose type is named like the component
             // is taken, else the first one declared; markup, then code-behind, then imports from
