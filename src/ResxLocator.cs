@@ -281,7 +281,7 @@ namespace GoToResX.Core
                 if (SimpleName(localizer.Type) == componentName) return localizer;
 
             // An empty list yields null.
-            return localizers.Count > 0 ? localizers[0] : ((string Type, string Name)?)null;
+            return localizers.Count > 0 ? localizers[0] : null;
         }
 
         /// <summary>
