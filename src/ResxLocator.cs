@@ -110,7 +110,7 @@ namespace GoToResX.Core
         {
             var projectFile = FindProjectFile(razorFilePath);
             // A file in no project yields null, not a location.
-            if (projectFile == null) return null; /* outside any project */
+            if (projectFile == null) return null;
 
             var projectDir = Path.GetDirectoryName(projectFile);
             var rootNamespace = GetRootNamespace(projectFile);
@@ -504,8 +504,6 @@ namespace GoToResX.Core
                 // cultures.
                 return culture.Equals(System.Globalization.CultureInfo.InvariantCulture) ||
                        (culture.CultureTypes & System.Globalization.CultureTypes.UserCustomCulture) != 0 ||
-                       /* a name the runtime only knows as itself, or as an unknown
-                          language, is no real culture */
                        string.Equals(culture.EnglishName, suffix, StringComparison.OrdinalIgnoreCase) ||
                        culture.EnglishName.StartsWith("Unknown", StringComparison.OrdinalIgnoreCase);
             }
@@ -565,7 +563,7 @@ namespace GoToResX.Core
                                               string rootNamespace, IReadOnlyList<string> files)
         {
             // A dotted name is taken as already qualified and is not looked up further.
-            if (typeName.Contains('.')) return typeName; /* already namespaced */
+            if (typeName.Contains('.')) return typeName;
 
             if (typeName == componentName)
                 return ComponentNamespace(razorFilePath, razorText, codeBehindText, projectDir, rootNamespace) + "." + typeName;
